@@ -79,6 +79,13 @@ internal static partial class Program {
             }
         }
 
+        public long MediaPropertiesChangedCount { get { lock (gate) return mediaPropertiesChangedCount; } }
+        public DateTimeOffset LastMediaPropertiesChangedAt { get { lock (gate) return lastMediaPropertiesChangedAt; } }
+        public long PlaybackInfoChangedCount { get { lock (gate) return playbackInfoChangedCount; } }
+        public DateTimeOffset LastPlaybackInfoChangedAt { get { lock (gate) return lastPlaybackInfoChangedAt; } }
+        public long TimelinePropertiesChangedCount { get { lock (gate) return timelinePropertiesChangedCount; } }
+        public DateTimeOffset LastTimelinePropertiesChangedAt { get { lock (gate) return lastTimelinePropertiesChangedAt; } }
+
         public SmtcEventSnapshot Snapshot() {
             lock (gate)
                 return new SmtcEventSnapshot(
@@ -214,6 +221,5 @@ internal static partial class Program {
             public SeekCapture Finish() =>
                 new(frames.ToArray(), Array.Empty<CapturedClockFrame>(), songKey, DateTime.UtcNow, windowBounds, dpi, last, 0);
         }
-        private sealed record BubbleCandidate(int Left, int Top, int Width, int Height, double Score);
     }
 }

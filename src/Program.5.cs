@@ -4,14 +4,6 @@ using Windows.Media.Control;
 
 internal static partial class Program
 {
-    private readonly record struct SmtcEventSnapshot(
-        long MediaPropertiesChangedCount,
-        long PlaybackInfoChangedCount,
-        long TimelinePropertiesChangedCount,
-        DateTimeOffset LastMediaPropertiesChangedAt,
-        DateTimeOffset LastPlaybackInfoChangedAt,
-        DateTimeOffset LastTimelinePropertiesChangedAt
-    );
     private sealed record SmtcSessionDiagnosticRegistration(
         GlobalSystemMediaTransportControlsSession Session,
         SmtcSessionDiagnosticProbe Probe

@@ -35,84 +35,140 @@ internal static partial class Program
         }
         throw new InvalidOperationException("SMTC manager could not be initialized", last);
     }
-    private static async Task<SmtcSnapshot> ReadSmtcSnapshotAsync(GlobalSystemMediaTransportControlsSessionManager manager)
+    private static string lastWeSingSmtcSong = string.Empty;
+    private static double lastWeSingSmtcPositionMs;
+
+    private static string GetVisiblePlaybackStatus(GlobalSystemMediaTransportControlsSessionPlaybackStatus status) =>
+        status.ToString();
+
+    /// <summary>
+    /// The live position in ms: the reported one plus, while Playing, the time since the timeline was
+    /// last updated, held at the end time when one is reported. WeSing's end time is its lyric segment's,
+    /// so it is not used, and WeSing's position never goes back within one song.
+    /// </summary>
+    private static double UpdatePosition(
+        string app,
+        string title,
+        string artist,
+        string status,
+        DateTime lastUpdatedUtc,
+        TimeSpan position,
+        DateTime nowUtc,
+        TimeSpan startTime,
+        TimeSpan endTime)
     {
-        var currentAppId = manager.GetCurrentSession()?.SourceAppUserModelId;
-        var sessions = new List<PlayerSession>();
-        // Sessions are snapshotted with ToArray before the awaits below, so the loop does not walk
-        // the live session list while awaiting.
-        foreach (var session in manager.GetSessions().Where(session => IsSupportedSmtcApp(session.SourceAppUserModelId)).ToArray())
+        double positionMs = Math.Max(0, ToMs(position));
+        if (status == "Playing" && lastUpdatedUtc != DateTime.MinValue)
         {
-            var appId = session.SourceAppUserModelId;
-            // A failure in one session is recorded on that session as an Error entry with empty
-            // metadata and IsCurrent false, so other sessions are still read.
-            try
-            {
-                var properties = await session.TryGetMediaPropertiesAsync();
-                var info = session.GetPlaybackInfo();
-                var timeline = session.GetTimelineProperties();
-                // Only Kugou sessions get a diagnostic probe; for other apps the probe, event
-                // snapshot, MediaPropertiesChangedCount and TimelineProbeId stay null.
-                var diagnosticProbe = IsKugou(appId) ? GetSmtcSessionDiagnosticProbe(session, appId) : null;
-                var eventSnapshot = diagnosticProbe?.Snapshot();
-                if (diagnosticProbe is not null)
-                {
-                    WriteKugouTimelineDiagnostic(new
-                    {
-                        Kind = "smtc-timeline",
-                        ProcessId = Environment.ProcessId,
-                        TimestampUtc = DateTimeOffset.UtcNow,
-                        AppId = appId,
-                        SessionHash = RuntimeHelpers.GetHashCode(session),
-                        Title = properties?.Title,
-                        Artist = properties?.Artist,
-                        Album = properties?.AlbumTitle,
-                        PlaybackStatus = info?.PlaybackStatus.ToString(),
-                        PlaybackRate = info?.PlaybackRate,
-                        AutoRepeatMode = info?.AutoRepeatMode.ToString(),
-                        IsShuffleActive = info?.IsShuffleActive,
-                        PositionMs = timeline?.Position.TotalMilliseconds ?? 0,
-                        StartMs = timeline?.StartTime.TotalMilliseconds ?? 0,
-                        EndMs = timeline?.EndTime.TotalMilliseconds ?? 0,
-                        MinSeekMs = timeline?.MinSeekTime.TotalMilliseconds ?? 0,
-                        MaxSeekMs = timeline?.MaxSeekTime.TotalMilliseconds ?? 0,
-                        LastUpdatedTime = timeline?.LastUpdatedTime,
-                        Events = eventSnapshot
-                    });
-                }
-                sessions.Add(new PlayerSession(
-                    "smtc",
-                    appId,
-                    properties?.Title ?? string.Empty,
-                    properties?.Artist ?? string.Empty,
-                    properties?.AlbumTitle ?? string.Empty,
-                    info?.PlaybackStatus.ToString() ?? "Unknown",
-                    timeline?.Position.TotalMilliseconds ?? 0,
-                    timeline?.StartTime.TotalMilliseconds ?? 0,
-                    timeline?.EndTime.TotalMilliseconds ?? 0,
-                    currentAppId is not null && string.Equals(appId, currentAppId, StringComparison.OrdinalIgnoreCase),
-                    MediaPropertiesChangedCount: eventSnapshot?.MediaPropertiesChangedCount,
-                    TimelineProbeId: diagnosticProbe?.ProbeId));
-            }
-            catch (Exception error)
-            {
-                sessions.Add(new PlayerSession(
-                    "smtc",
-                    appId,
-                    string.Empty,
-                    string.Empty,
-                    string.Empty,
-                    "Unknown",
-                    0,
-                    0,
-                    0,
-                    false,
-                    Error: $"{error.GetType().Name}: {error.Message}"));
-            }
+            positionMs += Math.Max(0, (nowUtc - lastUpdatedUtc).TotalMilliseconds);
         }
-        return new SmtcSnapshot(currentAppId, sessions);
+
+        if (!IsWeSing(app))
+        {
+            return endTime > TimeSpan.Zero ? Math.Min(positionMs, ToMs(endTime)) : positionMs;
+        }
+
+        string song = title + "|" + artist;
+        if (!string.Equals(song, lastWeSingSmtcSong, StringComparison.Ordinal))
+        {
+            lastWeSingSmtcSong = song;
+            lastWeSingSmtcPositionMs = 0;
+        }
+
+        lastWeSingSmtcPositionMs = Math.Max(lastWeSingSmtcPositionMs, positionMs);
+        return lastWeSingSmtcPositionMs;
     }
 
+    /// <summary>
+    /// The UTC time, or DateTime.MinValue when the time is unset (at or before 1601, Windows' zero).
+    /// </summary>
+    private static DateTime NormalizeTimestamp(DateTimeOffset value) =>
+        value <= DateTimeOffset.FromFileTime(0) ? DateTime.MinValue : value.UtcDateTime;
+
+    private static double NormalizeTimestamp(TimeSpan value) => ToMs(value);
+
+    private static double ToMs(TimeSpan value) => value.TotalMilliseconds;
+
+    private static string ToAppKind(string app) => IsKugou(app) ? "KuGou" : app;
+
+    private static (long? ProbeId, long? Count) GetSmtcMediaPropertiesObservationProbe(
+        GlobalSystemMediaTransportControlsSession session,
+        string app)
+    {
+        if (!IsKugou(app))
+        {
+            return (null, null);
+        }
+
+        var probe = GetSmtcSessionDiagnosticProbe(session, app);
+        return (probe.ProbeId, probe.MediaPropertiesChangedCount);
+    }
+
+    private static string SafeSessionApp(GlobalSystemMediaTransportControlsSession session)
+    {
+        try
+        {
+            return session.SourceAppUserModelId ?? string.Empty;
+        }
+        catch
+        {
+            return string.Empty;
+        }
+    }
+
+    private static string ResolveTitleFromKugouSession(string? liveTitle, string fallback) =>
+        string.IsNullOrWhiteSpace(liveTitle) ? fallback : liveTitle;
+
+    /// <summary>
+    /// The song that KuGou's main window shows in its title, without the player's name and the
+    /// separators around it; null when no KuGou window shows a song.
+    /// </summary>
+    private static string? ResolveLiveKugouTitle()
+    {
+        var window = FindWindow("KuGou", string.Empty);
+        string? title = window?.Title.Replace("酷狗音乐", string.Empty).Trim(' ', '-', '_', '|', '—', '–', '·');
+        return string.IsNullOrWhiteSpace(title) ? null : title;
+    }
+
+    /// <summary>
+    /// Appends a KuGou session's smtc-timeline entry, with its probe's event counts, to the diagnostics
+    /// file; the probe is the one that the snapshot's boundary check reads.
+    /// </summary>
+    private static void WriteSmtcTimelineDiagnostic(
+        GlobalSystemMediaTransportControlsSession session,
+        string appId,
+        GlobalSystemMediaTransportControlsSessionMediaProperties? properties,
+        GlobalSystemMediaTransportControlsSessionPlaybackInfo? info,
+        GlobalSystemMediaTransportControlsSessionTimelineProperties? timeline)
+    {
+        var diagnosticProbe = IsKugou(appId) ? GetSmtcSessionDiagnosticProbe(session, ToAppKind(appId)) : null;
+        var eventSnapshot = diagnosticProbe?.Snapshot();
+        if (diagnosticProbe is not null)
+        {
+            WriteKugouTimelineDiagnostic(new
+            {
+                Kind = "smtc-timeline",
+                ProcessId = Environment.ProcessId,
+                TimestampUtc = DateTimeOffset.UtcNow,
+                AppId = appId,
+                SessionHash = RuntimeHelpers.GetHashCode(session),
+                Title = properties?.Title,
+                Artist = properties?.Artist,
+                Album = properties?.AlbumTitle,
+                PlaybackStatus = info?.PlaybackStatus.ToString(),
+                PlaybackRate = info?.PlaybackRate,
+                AutoRepeatMode = info?.AutoRepeatMode.ToString(),
+                IsShuffleActive = info?.IsShuffleActive,
+                PositionMs = timeline?.Position.TotalMilliseconds ?? 0,
+                StartMs = timeline?.StartTime.TotalMilliseconds ?? 0,
+                EndMs = timeline?.EndTime.TotalMilliseconds ?? 0,
+                MinSeekMs = timeline?.MinSeekTime.TotalMilliseconds ?? 0,
+                MaxSeekMs = timeline?.MaxSeekTime.TotalMilliseconds ?? 0,
+                LastUpdatedTime = timeline?.LastUpdatedTime,
+                Events = eventSnapshot
+            });
+        }
+    }
 
     /// <summary>
     /// Runs forever. Polls every 200 ms while at least one supported session was read, otherwise

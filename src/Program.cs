@@ -102,6 +102,18 @@ internal static partial class Program
             return;
         }
 
+        if (args.Contains("--snapshot", StringComparer.Ordinal))
+        {
+            await RunSnapshotAsync();
+            return;
+        }
+
+        if (args.Contains("--diagnose-kugou", StringComparer.Ordinal))
+        {
+            await RunDiagnosticsAsync();
+            return;
+        }
+
         if (args.Contains("--list-audio-devices", StringComparer.Ordinal))
         {
             ListAudioDevices();
@@ -168,7 +180,7 @@ internal static partial class Program
         // marked failed and the WeSing detector and output loop still run.
         try
         {
-            smtcManager = await RequestSmtcManagerAsync();
+            smtcManager = await TryRequestSmtcManagerAsync();
         }
         catch (Exception exception)
         {
@@ -240,7 +252,7 @@ internal static partial class Program
         {
             try
             {
-                state.Observe(read(), DateTime.UtcNow);
+                state.Set(read());
                 await Task.Delay(DetectorPollIntervalMs);
             }
             catch (Exception exception)
@@ -259,7 +271,7 @@ internal static partial class Program
         {
             try
             {
-                state.Observe(await ReadSmtcSnapshotAsync(manager), DateTime.UtcNow);
+                state.Set(await ReadSmtcSnapshotAsync(manager));
                 // The SMTC loop observes at most every 500 ms; the snapshot loop in Main reads the
                 // latest observation every 200 ms, so consecutive snapshots can repeat the same
                 // SMTC data.
@@ -339,6 +351,7 @@ internal static partial class Program
                 // raw identifier.
                 string probeApp = IsKugou(app) ? ToAppKind(app) : app;
                 var mediaObservationProbe = GetSmtcMediaPropertiesObservationProbe(session, probeApp);
+                WriteSmtcTimelineDiagnostic(session, app, media, playback, timeline);
 
                 sessions.Add(new PlayerSession(
                     "smtc",
@@ -407,6 +420,7 @@ internal static partial class Program
                         timelineEndTime);
                     string probeApp = IsKugou(app) ? ToAppKind(app) : app;
                     var mediaObservationProbe = GetSmtcMediaPropertiesObservationProbe(session, probeApp);
+                    WriteSmtcTimelineDiagnostic(session, app, media, playback, timeline);
 
                     sessions.Add(new PlayerSession(
                         "smtc",
