@@ -15,10 +15,15 @@ internal static class Bridge
 
     public static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
 
-    /// <summary>Calls a private static method of Program; out arguments come back in args.</summary>
+    /// <summary>
+    /// Calls a non-public static method of Program, or "Type.Method" of another class of the program;
+    /// out arguments come back in args.
+    /// </summary>
     public static object? Call(string method, params object?[] args)
     {
-        var candidates = ProgramType.GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
+        var type = method.Contains('.') ? ProgramType.Assembly.GetType(method.Split('.')[0], throwOnError: true)! : ProgramType;
+        method = method.Split('.')[^1];
+        var candidates = type.GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static)
             .Where(info => info.Name == method && info.GetParameters().Length == args.Length)
             .ToArray();
         try

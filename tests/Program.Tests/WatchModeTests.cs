@@ -55,10 +55,14 @@ public class WatchModeTests
         using var bridge = Bridge.Start(new Dictionary<string, string?>());
         var first = bridge.Next();
         Assert.Empty(first.GetProperty("sessions").EnumerateArray());
-        var watch = Stopwatch.StartNew();
-        bridge.Next(1600);
-        bridge.Next(1600);
-        Assert.InRange(watch.ElapsedMilliseconds, 1500, 3200);
+        // Nothing changes, so the lines that follow are the heartbeat, as the lines' own times show.
+        DateTimeOffset previous = first.GetProperty("timestamp").GetDateTimeOffset();
+        for (int beat = 0; beat < 2; beat++)
+        {
+            DateTimeOffset next = bridge.Next(3000).GetProperty("timestamp").GetDateTimeOffset();
+            Assert.InRange((next - previous).TotalMilliseconds, 900, 1500);
+            previous = next;
+        }
 
         bridge.CloseInput();
         Assert.True(bridge.Process.WaitForExit(5000), "the program outlived its standard input");
