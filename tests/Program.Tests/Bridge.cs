@@ -166,3 +166,29 @@ internal sealed class HostFile : IDisposable
         try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
     }
 }
+
+/// <summary>A running process with a player's name (a copy of the system's sleep), for the window lines.</summary>
+internal sealed class FakePlayer : IDisposable
+{
+    private readonly Process process;
+    private bool disposed;
+
+    public FakePlayer(string name, string folder)
+    {
+        string path = System.IO.Path.Combine(folder, name);
+        File.Copy("/bin/sleep", path, overwrite: true);
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        process = Process.Start(path, "300");
+    }
+
+    public int Id => process.Id;
+
+    public void Dispose()
+    {
+        if (disposed) return;
+        disposed = true;
+        if (!process.HasExited) process.Kill();
+        process.WaitForExit();
+        process.Dispose();
+    }
+}
