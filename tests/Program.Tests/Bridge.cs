@@ -13,6 +13,8 @@ internal static class Bridge
     private static readonly Type ProgramType = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Program.dll"))
         .GetType("Program", throwOnError: true)!;
 
+    public static Type TypeOf(string name) => ProgramType.Assembly.GetType(name, throwOnError: true)!;
+
     public static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
 
     /// <summary>
@@ -21,7 +23,7 @@ internal static class Bridge
     /// </summary>
     public static object? Call(string method, params object?[] args)
     {
-        var type = method.Contains('.') ? ProgramType.Assembly.GetType(method.Split('.')[0], throwOnError: true)! : ProgramType;
+        var type = method.Contains('.') ? TypeOf(method.Split('.')[0]) : ProgramType;
         method = method.Split('.')[^1];
         var candidates = type.GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static)
             .Where(info => info.Name == method && info.GetParameters().Length == args.Length)
