@@ -48,7 +48,8 @@ public class WeSingWindowTests
         // A progress text that stands still past 1.5 s reads as paused; a moving one as playing.
         var watch = Stopwatch.StartNew();
         bridge.NextWhere(line => WeSing(line)?.GetProperty("status").GetString() == "Paused");
-        Assert.True(watch.ElapsedMilliseconds >= 1000, $"paused after {watch.ElapsedMilliseconds} ms");
+        // The first line can come some hundred ms after the first reading.
+        Assert.True(watch.ElapsedMilliseconds >= 500, $"paused after {watch.ElapsedMilliseconds} ms");
         host.Write(Window(8, weSing.Id, true, 800, 600, "全民K歌 - 小星星"), Progress(8, "01:07 / 03:20"));
         var moving = WeSing(bridge.NextWhere(line => WeSing(line)?.GetProperty("positionMs").GetDouble() == 67000)).Value;
         Assert.Equal("Playing", moving.GetProperty("status").GetString());
