@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -103,4 +104,33 @@ public class WeSingWindowTests
     [InlineData("01:05 - 03:20")]
     public void ProgressTextWithoutATotalIsNotProgress(string text) =>
         Assert.False((bool)Bridge.Call("TryParseProgress", text, null, null)!);
+
+    [DllImport("libc", EntryPoint = "setenv")]
+    private static extern int SetNativeEnvironment(string name, string value, int overwrite);
+
+    [DllImport("libc", EntryPoint = "unsetenv")]
+    private static extern int UnsetNativeEnvironment(string name);
+
+    /// <summary>
+    /// The title that --dump-kugou-session's reduced entry takes from KuGou's window (the media-session
+    /// stand-in can't fail the media read that leads there, so the rule is called here, in this process).
+    /// </summary>
+    [Fact]
+    public void LiveKuGouTitleIsTheWindowsSongWithoutThePlayersName()
+    {
+        using var host = new HostFile();
+        using var kuGou = new FakePlayer("KuGou", host.Folder);
+        SetNativeEnvironment("STUB_HOST_FILE", host.Path, 1);
+        try
+        {
+            host.Write(Window(5, kuGou.Id, true, 1000, 700, "晴天 - 周杰伦 - 酷狗音乐"), Window(6, kuGou.Id, true, 300, 200, "酷狗音乐"));
+            Assert.Equal("晴天 - 周杰伦", Bridge.Call("ResolveLiveKugouTitle"));
+            host.Write(Window(6, kuGou.Id, true, 300, 200, "酷狗音乐"));
+            Assert.Null(Bridge.Call("ResolveLiveKugouTitle"));
+        }
+        finally
+        {
+            UnsetNativeEnvironment("STUB_HOST_FILE");
+        }
+    }
 }
