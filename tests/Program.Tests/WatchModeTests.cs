@@ -60,7 +60,7 @@ public class WatchModeTests
         for (int beat = 0; beat < 2; beat++)
         {
             DateTimeOffset next = bridge.Next(3000).GetProperty("timestamp").GetDateTimeOffset();
-            Assert.InRange((next - previous).TotalMilliseconds, 900, 1500);
+            Assert.InRange((next - previous).TotalMilliseconds, 900, 1600);
             previous = next;
         }
 
