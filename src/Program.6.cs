@@ -43,8 +43,9 @@ internal static partial class Program
 
     /// <summary>
     /// The live position in ms: the reported one plus, while Playing, the time since the timeline was
-    /// last updated, held at the end time when one is reported. WeSing's end time is its lyric segment's,
-    /// so it is not used, and WeSing's position never goes back within one song.
+    /// last updated, held at the end time when one is reported. KuGou's is passed on as reported, as
+    /// AdvanceKugouSmtcClock projects it and takes a changed reading as a jump. WeSing's end time is its
+    /// lyric segment's, so it is not used, and WeSing's position never goes back within one song.
     /// </summary>
     private static double UpdatePosition(
         string app,
@@ -58,7 +59,7 @@ internal static partial class Program
         TimeSpan endTime)
     {
         double positionMs = Math.Max(0, ToMs(position));
-        if (status == "Playing" && lastUpdatedUtc != DateTime.MinValue)
+        if (status == "Playing" && lastUpdatedUtc != DateTime.MinValue && !IsKugou(app))
         {
             positionMs += Math.Max(0, (nowUtc - lastUpdatedUtc).TotalMilliseconds);
         }

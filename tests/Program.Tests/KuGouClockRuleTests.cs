@@ -54,16 +54,18 @@ public class KuGouClockRuleTests
     }
 
     [Fact]
-    public void LivePositionRunsWhilePlayingAndWeSingNeverGoesBack()
+    public void LivePositionRunsWhilePlayingExceptKuGousAndWeSingNeverGoesBack()
     {
         DateTime updated = Start.AddMilliseconds(-2000);
         double Position(string app, string title, string status, double positionMs, double endMs) =>
             (double)Bridge.Call("UpdatePosition", app, title, "artist", status, updated,
                 TimeSpan.FromMilliseconds(positionMs), Start, TimeSpan.Zero, TimeSpan.FromMilliseconds(endMs))!;
 
-        Assert.Equal(12000, Position("kugou", "a", "Playing", 10000, 0));
-        Assert.Equal(11000, Position("kugou", "a", "Playing", 10000, 11000));
-        Assert.Equal(10000, Position("kugou", "a", "Paused", 10000, 11000));
+        Assert.Equal(12000, Position("QQMusic.exe", "a", "Playing", 10000, 0));
+        Assert.Equal(11000, Position("QQMusic.exe", "a", "Playing", 10000, 11000));
+        Assert.Equal(10000, Position("QQMusic.exe", "a", "Paused", 10000, 11000));
+        // KuGou's reading is left for its clock to project.
+        Assert.Equal(10000, Position("kugou", "a", "Playing", 10000, 0));
         // WeSing's end time is its lyric segment's, and its position only moves forward in one song.
         Assert.Equal(52000, Position("WeSing", "w1", "Playing", 50000, 1000));
         Assert.Equal(52000, Position("WeSing", "w1", "Paused", 20000, 0));

@@ -85,6 +85,11 @@ public class SeekOcrTests
         Assert.InRange(KuGouPosition(line), 83000, 83000 + sought.ElapsedMilliseconds + 1000);
         Assert.Contains("seek-ocr applied", bridge.Error);
         Assert.Contains("text=01:23/04:00 source=clock", bridge.Error);
+        // The seek outlives the next media-session reads, which still report 10000.
+        for (var held = Stopwatch.StartNew(); held.ElapsedMilliseconds < 1200;)
+        {
+            Assert.InRange(KuGouPosition(bridge.Next()), 83000, 83000 + sought.ElapsedMilliseconds + 1000);
+        }
     }
 
     [Fact]
