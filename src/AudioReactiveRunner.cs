@@ -22,6 +22,7 @@ internal static class AudioReactiveRunner
 			Environment.ExitCode = 2;
 			return;
 		}
+		using var stopped = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 		using var capture = new WasapiLoopbackCapture(selectedDevice);
 		var clock = new AudioReactiveClock();
 		var outputLock = new object();
@@ -66,15 +67,19 @@ internal static class AudioReactiveRunner
 		};
 		capture.RecordingStopped += (_, eventArgs) =>
 		{
-			if (eventArgs.Exception is not null) Console.Error.WriteLine($"[audio-reactive] stopped: {eventArgs.Exception.GetType().Name}: {eventArgs.Exception.Message}");
+			if (eventArgs.Exception is null) return;
+			Console.Error.WriteLine($"[audio-reactive] stopped: {eventArgs.Exception.GetType().Name}: {eventArgs.Exception.Message}");
+			// A capture that fails after starting ends the run with code 2.
+			Environment.ExitCode = 2;
+			stopped.Cancel();
 		};
 		try
 		{
 			capture.StartRecording();
 			Console.WriteLine(JsonSerializer.Serialize(new { kind = "audio-reactive-source", type = "wasapi", id = selectedDevice.ID, name = selectedDevice.FriendlyName }));
 			Console.Out.Flush();
-			// Waits here until cancelled, while the capture callbacks do the work.
-			await Task.Delay(Timeout.Infinite, cancellationToken);
+			// Waits here until cancelled or the capture fails, while the capture callbacks do the work.
+			await Task.Delay(Timeout.Infinite, stopped.Token);
 		}
 		catch (OperationCanceledException)
 		{
