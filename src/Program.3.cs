@@ -184,11 +184,11 @@ internal static partial class Program {
                 }
 
                 // Lower score wins: distance from the pointer counts against a component and area
-                // counts for it, with area capped so one large pale region cannot outweigh being
-                // far from the pointer. A 40x12 bubble 5 px right of and 4 px below the expected
-                // spot scores 5*3 + 4*2 - 480, before the cap applies.
+                // counts for it, with area capped at 1000 pixels so one large pale region cannot
+                // outweigh being far from the pointer. A 40x12 bubble 5 px right of and 4 px
+                // below the expected spot scores 5*3 + 4*2 - 480, before the cap applies.
                 int score = horizontalDistance * 3 + verticalDistance * 2 -
-                    Math.Min(area, SnapshotHeartbeatIntervalMs);
+                    Math.Min(area, 1000);
                 if (best is null || score < best.Score)
                 {
                     best = new BubbleCandidate(searchLeft + minX,
