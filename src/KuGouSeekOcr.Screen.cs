@@ -44,11 +44,11 @@ internal static partial class Program {
             // DPI the 64 px half-width becomes 96.
             double scale = frame.Dpi / 96d;
             int horizontalHalf = Math.Max(
-                1, (int)Math.Ceiling(64d * scale));
+                1, (int)Math.Ceiling(BubbleSearchHalfWidthAt96Dpi * scale));
             int searchLeft = Math.Max(0, frame.CursorX - horizontalHalf);
             int searchRight = Math.Min(frame.Width,
                 frame.CursorX + horizontalHalf);
-            int searchTop = Math.Clamp(frame.CursorY + ScaleFrom96Dpi(-8,
+            int searchTop = Math.Clamp(frame.CursorY + ScaleFrom96Dpi(BubbleSearchTopFromCursorAt96Dpi,
                 frame.Dpi), 0, frame.Height);
             int searchBottom = Math.Clamp(frame.CursorY +
                 ScaleFrom96Dpi(BubbleSearchBottomFromCursorAt96Dpi,
@@ -76,10 +76,10 @@ internal static partial class Program {
                 }
             }
 
-            int minWidth = ScaleFrom96Dpi(20, frame.Dpi);
+            int minWidth = ScaleFrom96Dpi(BubbleMinimumWidthAt96Dpi, frame.Dpi);
             int maxWidth = ScaleFrom96Dpi(
                 BubbleMaximumWidthAt96Dpi, frame.Dpi);
-            int minHeight = ScaleFrom96Dpi(8, frame.Dpi);
+            int minHeight = ScaleFrom96Dpi(BubbleMinimumHeightAt96Dpi, frame.Dpi);
             int maxHeight = ScaleFrom96Dpi(
                 BubbleMaximumHeightAt96Dpi, frame.Dpi);
             // The bubble is measured against the cursor shifted by the capture's top offset, not
@@ -199,7 +199,7 @@ internal static partial class Program {
 
             // A winning component is padded by a few scaled pixels on each side so the OCR sees
             // the bubble edge, clamped to the frame.
-            int outerMargin = ScaleFrom96Dpi(4, frame.Dpi);
+            int outerMargin = ScaleFrom96Dpi(BubblePaddingAt96Dpi, frame.Dpi);
             if (best is not null)
             {
                 int left = Math.Max(0, best.Left - outerMargin);
@@ -223,7 +223,7 @@ internal static partial class Program {
             int fallbackRight = Math.Min(frame.Width,
                 frame.CursorX + fallbackHalf);
             int fallbackTop = Math.Max(0, frame.CursorY +
-                ScaleFrom96Dpi(-8, frame.Dpi));
+                ScaleFrom96Dpi(BubbleSearchTopFromCursorAt96Dpi, frame.Dpi));
             int fallbackBottom = Math.Min(frame.Height,
                 frame.CursorY + ScaleFrom96Dpi(
                     BubbleSearchBottomFromCursorAt96Dpi, frame.Dpi));
@@ -629,7 +629,7 @@ internal static partial class Program {
                 oldObject = SelectObject(memoryDc, bitmap);
                 // SRCCOPY combined with CAPTUREBLT so layered windows are included in the copy.
                 const uint sourceCopyWithCapturedLayers =
-                    0x00CC0020 | 0x40000000;
+                    Srccopy | Captureblt;
                 if (!BitBlt(memoryDc, 0, 0, width, height, screenDc,
                         left, top, sourceCopyWithCapturedLayers))
                 {
@@ -684,7 +684,7 @@ internal static partial class Program {
             // MONITOR_DEFAULTTONEAREST means a point outside every monitor still resolves to the
             // nearest one.
             IntPtr monitor = MonitorFromPoint(point,
-                2 /* MONITOR_DEFAULTTONEAREST */);
+                MonitorDefaultToNearest);
             if (monitor == IntPtr.Zero)
             {
                 return false;

@@ -55,7 +55,7 @@ internal static partial class Program
                 // A value older than 6000 ms is reported as missing with "detector stale" in place
                 // of any stored error, so a detector that stops calling Set goes dark instead of
                 // serving an old reading.
-                if ((now - updatedAt).TotalMilliseconds > 6000)
+                if ((now - updatedAt).TotalMilliseconds > DetectorStaleAfterMs)
                 {
                     return new DetectorRead(null, "detector stale");
                 }

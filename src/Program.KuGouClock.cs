@@ -182,7 +182,7 @@ internal static partial class Program
             // raw value of 42000, the clock stays at 45000.
             bool smtcJumped =
                 (lastKugouSmtcRawPositionMs < 0 || Math.Abs(smtcPositionMs - lastKugouSmtcRawPositionMs) >= 1)
-                && Math.Abs(smtcPositionMs - projectedPositionMs) >= 1200;
+                && Math.Abs(smtcPositionMs - projectedPositionMs) >= KuGouSmtcSeekThresholdMs;
             kuGouSmtcClockPositionMs = smtcJumped ? smtcPositionMs : Math.Max(0, projectedPositionMs);
             clockSource = smtcJumped ? "smtc" : "projected";
         }
@@ -221,7 +221,7 @@ internal static partial class Program
                     $"seek-ocr invalid position={observedPositionMs:F0} " +
                     $"end={smtcEndMs:F0} text={seekObservation.Text}");
             }
-            else if (Math.Abs(observedPositionMs - kuGouSmtcClockPositionMs) >= 1200)
+            else if (Math.Abs(observedPositionMs - kuGouSmtcClockPositionMs) >= KuGouOcrSeekThresholdMs)
             {
                 kuGouSmtcClockPositionMs = Math.Max(0, observedPositionMs);
                 clockSource = "ocr";
@@ -547,7 +547,7 @@ internal static partial class Program
         {
             // Process enumeration is cached for 500 ms because callers poll often and GetProcesses
             // is expensive.
-            if (now - runningPlayersCheckedAt < TimeSpan.FromMilliseconds(500))
+            if (now - runningPlayersCheckedAt < TimeSpan.FromMilliseconds(PlayerPresencePollIntervalMs))
             {
                 return runningPlayers;
             }

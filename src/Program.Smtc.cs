@@ -22,15 +22,15 @@ internal static partial class Program
     private static async Task<GlobalSystemMediaTransportControlsSessionManager?> TryRequestSmtcManagerAsync()
     {
         Exception? last = null;
-        for (var attempt = 1; attempt <= 5; attempt++)
+        for (var attempt = 1; attempt <= SmtcStartupAttempts; attempt++)
         {
             try { return await GlobalSystemMediaTransportControlsSessionManager.RequestAsync(); }
             catch (Exception error)
             {
                 last = error;
-                if (attempt == 5) break;
-                TryWriteBridgeError($"[bridge] SMTC startup retry {attempt}/5: {error.GetType().Name}");
-                await Task.Delay(500 * attempt);
+                if (attempt == SmtcStartupAttempts) break;
+                TryWriteBridgeError($"[bridge] SMTC startup retry {attempt}/{SmtcStartupAttempts}: {error.GetType().Name}");
+                await Task.Delay(SmtcStartupRetryMs * attempt);
             }
         }
         throw new InvalidOperationException("SMTC manager could not be initialized", last);
@@ -192,7 +192,7 @@ internal static partial class Program
             {
                 state.Fail(error.GetType().Name + ": " + error.Message);
             }
-            await Task.Delay(acceptedPlayback ? 200 : 500);
+            await Task.Delay(acceptedPlayback ? DetectorPollIntervalMs : SmtcIdlePollIntervalMs);
         }
     }
 
@@ -206,7 +206,7 @@ internal static partial class Program
         {
             try { state.Set(read()); }
             catch (Exception error) { state.Fail(error.GetType().Name + ": " + error.Message); }
-            await Task.Delay(200);
+            await Task.Delay(DetectorPollIntervalMs);
         }
     }
 }

@@ -194,10 +194,10 @@ internal static partial class Program {
                 var elapsed = clock.ElapsedMilliseconds;
                 // During the first 240 ms of a drag, frames are taken every 20 ms or more, so the
                 // seek time shown right after the press is caught before the cursor moves far.
-                var immediate = elapsed <= 240 && elapsed - lastCaptureAt >= 20;
+                var immediate = elapsed <= 240 && elapsed - lastCaptureAt >= InitialCaptureIntervalMs;
                 // maxDistance never shrinks, so once the cursor has strayed 6 px from the start,
                 // capture runs at a 25 ms cadence for the rest of the drag, even if it moves back.
-                var moved = maxDistance >= 6 && elapsed - lastCaptureAt >= 25;
+                var moved = maxDistance >= 6 && elapsed - lastCaptureAt >= DragCaptureIntervalMs;
                 // Fallback cadence: a still cursor after 240 ms still yields a frame every 120 ms.
                 var throttled = elapsed - lastCaptureAt >= 120;
                 if (!force && !immediate && !moved && !throttled) return;
@@ -209,7 +209,7 @@ internal static partial class Program {
                 // Only the 12 newest frames are kept. captureCount still counts every frame taken,
                 // including dropped ones.
                 frames.Enqueue(frame);
-                while (frames.Count > 12) frames.Dequeue();
+                while (frames.Count > MaxRememberedFrames) frames.Dequeue();
                 lastCaptureAt = elapsed;
                 captureCount++;
             }
