@@ -346,12 +346,12 @@ internal static partial class Program {
                 return false;
             }
 
-            // Position may exceed duration only by KuGouRestartPositionMs; a larger position or a
+            // Position may exceed duration only by 1500 ms; a larger position or a
             // zero duration rejects the whole reading.
             if (durationMs <= 0 ||
                 positionMs < 0 ||
                 positionMs > durationMs +
-                    KuGouRestartPositionMs)
+                    1500)
             {
                 return false;
             }
@@ -459,12 +459,12 @@ internal static partial class Program {
         {
             lock (ObservationGate)
             {
-                // A song key older than KuGouRestartPreviousPositionMs is treated as unknown and
+                // A song key older than SmtcSongMaxAgeMs is treated as unknown and
                 // returns empty instead of a stale key.
                 if (currentSmtcSongKey.Length == 0 ||
                     DateTime.UtcNow - currentSmtcSongAtUtc >
                         TimeSpan.FromMilliseconds(
-                            KuGouRestartPreviousPositionMs))
+                            SmtcSongMaxAgeMs))
                 {
                     return string.Empty;
                 }

@@ -201,7 +201,7 @@ internal static partial class Program {
                 // Fallback cadence: a still cursor after 240 ms still yields a frame every 120 ms.
                 var throttled = elapsed - lastCaptureAt >= 120;
                 if (!force && !immediate && !moved && !throttled) return;
-                if (captureCount >= CaptureWidthAt96Dpi) return;
+                if (captureCount >= 240) return;
                 var frame = CaptureScreenRegion(now, dpi);
                 // A failed region capture leaves lastCaptureAt unchanged, so the next call retries
                 // at once.
