@@ -629,7 +629,7 @@ internal static partial class Program {
                 oldObject = SelectObject(memoryDc, bitmap);
                 // SRCCOPY combined with CAPTUREBLT so layered windows are included in the copy.
                 const uint sourceCopyWithCapturedLayers =
-                    Srccopy | Captureblt;
+                    SrcCopy | CaptureBlt;
                 if (!BitBlt(memoryDc, 0, 0, width, height, screenDc,
                         left, top, sourceCopyWithCapturedLayers))
                 {

@@ -168,10 +168,10 @@ internal static partial class Program
     private static async Task RunDiagnosticsAsync()
     {
         var manager = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
-        var probe = await ReadSmtcSnapshotAsync(manager);
+        var snapshot = await ReadSmtcSnapshotAsync(manager);
         // Player sessions with a title are chosen, the system's current session preferred; with
         // several non-current matches the first in snapshot order wins.
-        var session = probe.Sessions
+        var session = snapshot.Sessions
             .Where(candidate => IsKugou(candidate.App))
             .Where(candidate => !string.IsNullOrWhiteSpace(candidate.Title))
             .OrderByDescending(candidate => candidate.IsCurrent)
@@ -185,7 +185,7 @@ internal static partial class Program
 
         // One timestamp feeds both the status and clock calls so they agree on the same instant.
         var now = DateTime.UtcNow;
-        var advancedStatus = ResolveKugouPlaybackStatus(
+        var resolvedStatus = ResolveKugouPlaybackStatus(
             session.Title,
             session.Artist,
             session.Status,
@@ -196,7 +196,7 @@ internal static partial class Program
             session.Title,
             session.Artist,
             session.Status,
-            advancedStatus,
+            resolvedStatus,
             session.PositionMs,
             session.EndMs,
             now,
@@ -212,7 +212,7 @@ internal static partial class Program
             title = session.Title,
             artist = session.Artist,
             album = session.Album,
-            status = advancedStatus,
+            status = resolvedStatus,
             positionMs,
             endMs = session.EndMs,
             isCurrent = session.IsCurrent

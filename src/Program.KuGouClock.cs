@@ -22,7 +22,6 @@ using Windows.Media.Control;
 using Windows.Storage.Streams;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
-using TAPI = System.Threading.Tasks.Task;
 using System.Threading.Tasks;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
@@ -42,7 +41,7 @@ internal static partial class Program
     private static DateTime lastWeSingProgressAt = DateTime.MinValue;
     private static string lastWeSingLyricsTitle = string.Empty;
     private static string lastWeSingObservedTitle = string.Empty;
-    private static string lastKugouSmtcTitle = string.Empty;
+    private static string lastKugouSmtcSongKey = string.Empty;
     private static string lastKugouSmtcStatus = string.Empty;
     private static double lastKugouSmtcRawPositionMs = -1;
     private static DateTime kuGouSmtcClockAt = DateTime.MinValue;
@@ -103,7 +102,7 @@ internal static partial class Program
         KuGouSeekOcr.UpdateSmtcDuration(title, artist, smtcEndMs);
         KuGouSeekObservation seekObservation = KuGouSeekOcr.TakeMatching(title, artist, now);
 
-        string previousSongKey = lastKugouSmtcTitle;
+        string previousSongKey = lastKugouSmtcSongKey;
         string previousSmtcStatus = lastKugouSmtcStatus;
         double previousRawPositionMs = lastKugouSmtcRawPositionMs;
         double previousClockPositionMs = kuGouSmtcClockPositionMs;
@@ -153,7 +152,7 @@ internal static partial class Program
 
         if (songChanged || restartDetected || gap)
         {
-            lastKugouSmtcTitle = songKey;
+            lastKugouSmtcSongKey = songKey;
             kuGouSmtcClockPositionMs = positionRestart ? smtcPositionMs
                 : statusRestart ? 0
                 : hasSmtcTimeline ? smtcPositionMs
@@ -229,7 +228,7 @@ internal static partial class Program
                 // The raw baseline is re-synced to the current reading so that the following poll
                 // does not treat this reading as a jump and snap back to the reported position.
                 lastKugouSmtcRawPositionMs = smtcPositionMs;
-                lastKugouSmtcTitle = songKey;
+                lastKugouSmtcSongKey = songKey;
                 LogKugouDiagnostic(
                     $"seek-ocr applied position={observedPositionMs:F0} " +
                     $"text={seekObservation.Text} " +
@@ -333,7 +332,7 @@ internal static partial class Program
             // concurrent writers cannot both truncate or interleave partial lines.
             lock (KugouClockDiagnosticsGate)
             {
-                string line = JsonSerializer.Serialize<object>(diagnostic, SnapshotJsonOptions) + Environment.NewLine;
+                string line = JsonSerializer.Serialize(diagnostic, SnapshotJsonOptions) + Environment.NewLine;
                 int lineBytes = Utf8NoBom.GetByteCount(line);
                 var file = new FileInfo(path);
                 // When appending this line would take the file past BridgeDiagnosticsMaxBytes, the
@@ -645,7 +644,7 @@ internal static partial class Program
         return text.ToString();
     }
 
-    private static void release(object comObject)
+    private static void ReleaseComObject(object comObject)
     {
         if (Marshal.IsComObject(comObject))
         {
@@ -707,8 +706,8 @@ internal static partial class Program
         /// text readings.
         /// </summary>
         private const int SmtcSongMaxAgeMs = 3000;
-        private const uint Srccopy = 0x00CC0020;
-        private const uint Captureblt = 0x40000000;
+        private const uint SrcCopy = 0x00CC0020;
+        private const uint CaptureBlt = 0x40000000;
         private const uint MonitorDefaultToNearest = 0x00000002;
 
         private static KuGouSeekObservation latestObservation;

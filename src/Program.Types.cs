@@ -14,7 +14,6 @@ using Windows.Storage.Streams;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using Windows.System.Profile;
-using UIA = Interop.UIAutomationClient;
 
 internal static partial class Program {
     private sealed record PlayerSession(
@@ -189,7 +188,7 @@ internal static partial class Program {
                 var deltaY = now.Y - start.Y;
                 // Distance is measured from the press point, not the previous sample. For example,
                 // a move of 3 px right and 4 px down gives 5.
-                maxDistance = Math.Max(maxDistance, Math.Sqrt((double)(deltaX * deltaX + deltaY * deltaY)));
+                maxDistance = Math.Max(maxDistance, Math.Sqrt(deltaX * deltaX + deltaY * deltaY));
                 last = now;
                 var elapsed = clock.ElapsedMilliseconds;
                 // During the first 240 ms of a drag, frames are taken every 20 ms or more, so the

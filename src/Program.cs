@@ -656,12 +656,12 @@ internal static partial class Program
                 // Only KuGou and WeSing sessions whose media read throws a COMException are kept
                 // in the dump, as a reduced entry without media properties; any other failing
                 // session is left out.
-                bool isKugou = IsKugou(app) || IsWeSing(app);
-                if (!isKugou)
+                bool isKugouOrWeSing = IsKugou(app) || IsWeSing(app);
+                if (!isKugouOrWeSing)
                 {
                     continue;
                 }
-                bool transientMediaReadFailure = isKugou && ex is System.Runtime.InteropServices.COMException;
+                bool transientMediaReadFailure = isKugouOrWeSing && ex is COMException;
                 if (!transientMediaReadFailure)
                 {
                     continue;
@@ -673,8 +673,8 @@ internal static partial class Program
                     var playback = session.GetPlaybackInfo();
                     // The title for the reduced entry comes from the live player rather than from
                     // SMTC; an entry with a blank title is dropped.
-                    string title = ResolveTitleFromKugouSession(isKugou ? ResolveLiveKugouTitle() : null, string.Empty);
-                    if (isKugou && string.IsNullOrWhiteSpace(title))
+                    string title = ResolveTitleFromKugouSession(isKugouOrWeSing ? ResolveLiveKugouTitle() : null, string.Empty);
+                    if (isKugouOrWeSing && string.IsNullOrWhiteSpace(title))
                     {
                         continue;
                     }
@@ -986,12 +986,12 @@ internal static partial class Program
             }
             finally
             {
-                if (element is not null) release(element);
+                if (element is not null) ReleaseComObject(element);
             }
         }
 
-        release(elements);
-        release(root);
+        ReleaseComObject(elements);
+        ReleaseComObject(root);
         Console.WriteLine(JsonSerializer.Serialize(new { processName, window = window.Title, interesting = found }));
     }
 
@@ -1188,19 +1188,19 @@ internal static partial class Program
                         }
                         finally
                         {
-                            release(element);
+                            ReleaseComObject(element);
                         }
                     }
                 }
                 finally
                 {
-                    release(elements);
+                    ReleaseComObject(elements);
                 }
             }
             finally
             {
-                if (textCondition is not null) release(textCondition);
-                release(window);
+                if (textCondition is not null) ReleaseComObject(textCondition);
+                ReleaseComObject(window);
             }
         }
         catch
