@@ -3,8 +3,6 @@ using System;
 internal static partial class Program {
   // 自动测速 OCR 子系统。
   private static partial class KuGouSeekOcr {
-    private sealed partial record SeekCapture;
-
     private sealed record CapturedClockFrame(
         byte[] Pixels,
         int Width,
@@ -32,7 +30,7 @@ internal static partial class Program {
     /// </summary>
     private readonly record struct BubbleCrop(int Left, int Top, int Width, int Height);
 
-    private sealed partial record BubbleCandidate(
+    private sealed record BubbleCandidate(
       int Left,
       int Top,
       int Width,

@@ -711,7 +711,7 @@ internal static partial class Program {
             int ScreenCursorX, int ScreenCursorY,
             uint Dpi, DateTime CapturedAtUtc);
 
-        private sealed partial record SeekCapture(
+        private sealed record SeekCapture(
             IReadOnlyList<CapturedFrame> Frames,
             IReadOnlyList<CapturedClockFrame> ClockFrames,
             string SongKey, DateTime ReleasedAtUtc,
